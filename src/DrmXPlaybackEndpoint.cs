@@ -172,9 +172,9 @@ public static class DrmXPlaybackEndpoint
 
     /// <summary>
     /// Errors are problem+json with a fresh random traceId on every call, so the traceId does not
-    /// link to any server-side trace. Retryable defaults to false and no caller here sets it.
+    /// link to any server-side trace. Retryable defaults to false; the rights-service call sets it.
     /// </summary>
-    private static IResult Error(int status, string code, string title, bool retryable = false)
+    internal static IResult Error(int status, string code, string title, bool retryable = false)
     {
         return Results.Json(new
         {

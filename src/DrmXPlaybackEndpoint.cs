@@ -148,7 +148,7 @@ public static class DrmXPlaybackEndpoint
     {
         // Template names are trimmed and lower-cased, so " Single-HDCP " passes. Null, empty and
         // whitespace-only templates all count as "no template".
-        var template = options.LicensePolicyTemplate?.Trim().ToLowerInvariant();
+        var template = NormalizedTemplate(options);
         var templateValid = string.IsNullOrEmpty(template)
             || template is "single-software" or "single-hdcp" or "single-hardware" or "multi-tier-standard";
         // A custom policy and a template cannot both be set. Either one alone, or neither, is
@@ -169,6 +169,9 @@ public static class DrmXPlaybackEndpoint
             && policyExclusive
             && policySizeValid;
     }
+
+    internal static string? NormalizedTemplate(DrmXPlaybackOptions options) =>
+        string.IsNullOrWhiteSpace(options.LicensePolicyTemplate) ? null : options.LicensePolicyTemplate.Trim().ToLowerInvariant();
 
     /// <summary>
     /// Errors are problem+json with a fresh random traceId on every call, so the traceId does not

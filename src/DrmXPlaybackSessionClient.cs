@@ -13,7 +13,6 @@ internal static class DrmXPlaybackSessionClient
         WebPlaybackRequest request,
         CancellationToken cancellationToken)
     {
-        var template = options.LicensePolicyTemplate?.Trim().ToLowerInvariant();
         using var message = new HttpRequestMessage(HttpMethod.Post, options.PlatformApi.TrimEnd('/') + "/v1/playback-sessions")
         {
             Content = JsonContent.Create(new
@@ -25,7 +24,7 @@ internal static class DrmXPlaybackSessionClient
                 contentType = request.ContentType,
                 playbackMode = request.PlaybackMode,
                 platformCapabilities = request.PlatformCapabilities,
-                licensePolicyTemplate = string.IsNullOrEmpty(template) ? null : template,
+                licensePolicyTemplate = DrmXPlaybackEndpoint.NormalizedTemplate(options),
                 licensePolicy = options.LicensePolicy
             })
         };

@@ -135,7 +135,7 @@ public static class DrmXPlaybackEndpoint
                 cancellationToken))
                 return Error(403, "DRMX-AUTH-1002", "Playback is not allowed");
 
-            var response = await DrmXPlaybackSessionClient.ChooseAsync(
+            var response = await DrmXPlaybackSessionClient.CreateAsync(
                 clients.CreateClient("drmx-playback"),
                 options.Value,
                 request,

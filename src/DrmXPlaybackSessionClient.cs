@@ -7,7 +7,7 @@ namespace DrmX.WebIntegration.AspNetCore;
 
 internal static class DrmXPlaybackSessionClient
 {
-    public static async Task<IResult> ChooseAsync(
+    public static async Task<IResult> CreateAsync(
         HttpClient client,
         DrmXPlaybackOptions options,
         WebPlaybackRequest request,

@@ -135,12 +135,11 @@ public static class DrmXPlaybackEndpoint
                 cancellationToken))
                 return Error(403, "DRMX-AUTH-1002", "Playback is not allowed");
 
-            var response = await DrmXPlaybackSessionClient.CreateAsync(
+            return await DrmXPlaybackSessionClient.CreateAsync(
                 clients.CreateClient("drmx-playback"),
                 options.Value,
                 request,
                 cancellationToken);
-            return response;
         });
     }
 
